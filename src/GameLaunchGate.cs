@@ -82,7 +82,7 @@ internal static class GameLaunchGate
         {
             // No BOM, so the file starts with the token bytes. leaveOpen leaves closing to the
             // outer using; the writer flushes on disposal, before the hash is taken.
-            using var sw = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true);
+            using var sw = new StreamWriter(stream, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true);
             sw.Write(content);
         });
 

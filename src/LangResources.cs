@@ -141,7 +141,7 @@ internal static class LangResources
     {
         var s = template;
         foreach (var kv in values)
-            s = s.Replace("{" + kv.Key + "}", kv.Value, StringComparison.Ordinal);
+            s = s.Replace("{" + kv.Key + "}", kv.Value);
         return s;
     }
 

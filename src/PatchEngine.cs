@@ -469,7 +469,7 @@ public static class PatchEngine
         }
     }
 
-    private static int NormalizeTier(int tier)
+    internal static int NormalizeTier(int tier)
     {
         // Tiers outside 1–3 are treated as 3. Example: 0 and 5 both become 3.
         if (tier is < 1 or > 3)
@@ -1073,7 +1073,7 @@ public static class PatchEngine
 
         try
         {
-            await using var gzFile = new FileStream(
+            using var gzFile = new FileStream(
                 gzPath,
                 FileMode.Open,
                 FileAccess.Read,
@@ -1081,9 +1081,9 @@ public static class PatchEngine
                 GzipIoBufferSize,
                 FileOptions.SequentialScan);
 
-            await using var gzip = new GZipStream(gzFile, CompressionMode.Decompress);
+            using var gzip = new GZipStream(gzFile, CompressionMode.Decompress);
 
-            await using var outFile = new FileStream(
+            using var outFile = new FileStream(
                 tempPath,
                 FileMode.Create,
                 FileAccess.Write,
@@ -1199,8 +1199,8 @@ public static class PatchEngine
         CancellationToken ct,
         Action<long>? progressBytes = null)
     {
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct);
-        await using var file = new FileStream(
+        using var stream = await resp.Content.ReadAsStreamAsync(ct);
+        using var file = new FileStream(
             temp,
             offset > 0 ? FileMode.Append : FileMode.Create,
             FileAccess.Write,

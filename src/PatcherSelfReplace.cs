@@ -106,8 +106,10 @@ internal static class PatcherSelfReplace
             // GetProcessById throws ArgumentException when the pid is no longer running, and that
             // case is treated as already exited.
             using var proc = Process.GetProcessById(pid);
-            if (!proc.HasExited)
-                proc.WaitForExit(WaitPidTimeoutMs);
+            // HasExited is polled because Mono's WaitForExit returns at once for a process it did not start.
+            var waited = Stopwatch.StartNew();
+            while (!proc.HasExited && waited.ElapsedMilliseconds < WaitPidTimeoutMs)
+                Thread.Sleep(100);
         }
         catch (ArgumentException)
         {

@@ -1,0 +1,9 @@
+namespace LorraVan;
+
+internal enum ImageButtonState
+{
+    Normal,
+    Hover,
+    Pressed,
+    Disabled,
+}
