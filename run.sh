@@ -59,19 +59,21 @@ launcher() {
 
 start() {
   build
-  rm -rf "$RUN_DIR/host" "$RUN_DIR/launcher"
-  mkdir -p "$RUN_DIR/host" "$RUN_DIR/launcher"
-  cp -r stubs/PatchServer/sample/. "$RUN_DIR/host/"
+  # Both folders are kept between starts (rm -rf .run starts over): the installed client, the saved
+  # settings and whatever was changed in the host's content stay.
+  [ -d "$RUN_DIR/host" ] || { mkdir -p "$RUN_DIR"; cp -r stubs/PatchServer/sample "$RUN_DIR/host"; }
   cp stubs/WelleNixClient/bin/$CONFIG/net48/WelleNixClient.exe "$RUN_DIR/host/client/"
+  mkdir -p "$RUN_DIR/launcher"
   cp -r src/bin/$CONFIG/net48/. "$RUN_DIR/launcher/"
-  printf '{\n  "ManifestUrl": "http://127.0.0.1:%s/patch/manifest.json"\n}\n' "$PORT" > "$RUN_DIR/launcher/settings.json"
+  [ -f "$RUN_DIR/launcher/settings.json" ] ||
+    printf '{\n  "ManifestUrl": "http://127.0.0.1:%s/patch/manifest.json"\n}\n' "$PORT" > "$RUN_DIR/launcher/settings.json"
 
   mono stubs/PatchServer/bin/$CONFIG/net48/PatchServer.exe "$RUN_DIR/host" "$PORT" > "$RUN_DIR/patch-host.log" 2>&1 &
-  local host=$!
-  trap 'kill $host 2>/dev/null || true' EXIT
+  HOST_PID=$!
+  trap 'kill $HOST_PID 2>/dev/null || true' EXIT
   for _ in $(seq 50); do
     (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null && break
-    kill -0 $host 2>/dev/null || { cat "$RUN_DIR/patch-host.log"; exit 1; }
+    kill -0 $HOST_PID 2>/dev/null || { cat "$RUN_DIR/patch-host.log"; exit 1; }
     sleep 0.2
   done
   echo "Patch host on http://127.0.0.1:$PORT/patch/ (log: $RUN_DIR/patch-host.log); launcher in $RUN_DIR/launcher"

@@ -35,6 +35,8 @@ internal sealed class ImageButton : Control
         // caller's dictionary as well.
         _images = images;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.SupportsTransparentBackColor, true);
+        // OnMouseUp raises Click itself, so the base class must not raise a second one.
+        SetStyle(ControlStyles.StandardClick, false);
         BackColor = Color.Transparent;
         // Sized from the "normal" image, otherwise 30x30.
         Size = images.TryGetValue("normal", out var img) ? img.Size : new Size(30, 30);

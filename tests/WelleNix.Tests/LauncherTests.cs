@@ -10,15 +10,17 @@ public class LauncherTests
     public void First_run_in_the_window_enables_play_and_shows_ready_server_online_and_the_news()
     {
         using var host = new StubPatchHost();
-        OnUiThread(form =>
+        WithWindow(form =>
         {
-            var play = Find(form, "play");
-            PumpUntil(() => play.Enabled && Find(form, "status").Text == LangResources.Current.StatusReady);
-            Assert.Equal(LangResources.Current.ServerOnline, Find(form, "server").Text);
-            Assert.Contains(PatchTagFile.Read(host.Install)!, Find(form, "version").Text);
-            PumpUntil(() => Find(form, "news0").Visible);
-            Assert.StartsWith("Winter event starts", Find(form, "news0").Text);
-            Assert.False(Find(form, "newsNone").Visible);
+            WaitFor(() => Find(form, "play").Enabled && Find(form, "status").Text == LangResources.Current.StatusReady);
+            WaitFor(() => Find(form, "news0").Visible);
+            OnUi(() =>
+            {
+                Assert.Equal(LangResources.Current.ServerOnline, Find(form, "server").Text);
+                Assert.Contains(PatchTagFile.Read(host.Install)!, Find(form, "version").Text);
+                Assert.StartsWith("Winter event starts", Find(form, "news0").Text);
+                Assert.False(Find(form, "newsNone").Visible);
+            });
         });
     }
 
@@ -26,7 +28,7 @@ public class LauncherTests
     public void Choosing_a_language_changes_the_texts_saves_it_and_writes_locale_cfg()
     {
         using var host = new StubPatchHost();
-        OnUiThread(form =>
+        WithWindow(form => OnUi(() =>
         {
             var menu = Find(form, "language").ContextMenuStrip!;
             Assert.Equal(LangResources.LanguageCodes.Length, menu.Items.Count);
@@ -35,7 +37,7 @@ public class LauncherTests
             Assert.Equal("pl", LangResources.CurrentCode);
             Assert.Equal("Postęp całkowity", Find(form, "totalCaption").Text);
             Assert.Equal("Graj", ((ImageButton)Find(form, "play")).LabelText);
-        });
+        }));
         Assert.Equal("pl", PatchEngine.LoadSettings(host.Install).Language);
         Assert.Equal("10000 1250 pl", File.ReadAllText(Path.Combine(host.Install, "locale.cfg")));
     }
@@ -44,13 +46,15 @@ public class LauncherTests
     public void A_missing_news_feed_shows_no_news()
     {
         using var host = new StubPatchHost(withNews: false);
-        OnUiThread(form =>
+        WithWindow(form =>
         {
-            var none = Find(form, "newsNone");
-            PumpUntil(() => none.Visible);
-            Assert.Equal(LangResources.Current.NewsNone, none.Text);
-            Assert.False(Find(form, "news0").Visible);
-            Assert.False(Find(form, "viewAll").Visible);
+            WaitFor(() => Find(form, "newsNone").Visible);
+            OnUi(() =>
+            {
+                Assert.Equal(LangResources.Current.NewsNone, Find(form, "newsNone").Text);
+                Assert.False(Find(form, "news0").Visible);
+                Assert.False(Find(form, "viewAll").Visible);
+            });
         });
     }
 
@@ -94,24 +98,37 @@ public class LauncherTests
         return marshal!;
     });
 
-    /// <summary>Shows a new MainForm on the UI thread, runs the checks there and closes it.</summary>
-    private static void OnUiThread(Action<MainForm> checks)
+    /// <summary>
+    /// A new MainForm shown on the UI thread, whose own message loop runs it while the test thread waits:
+    /// Mono can reorder posts that Application.DoEvents handles, but not those of the message loop.
+    /// </summary>
+    private static void WithWindow(Action<MainForm> checks)
     {
+        var form = OnUi(() =>
+        {
+            var shown = new MainForm();
+            shown.Show();
+            return shown;
+        });
+        try
+        {
+            checks(form);
+        }
+        finally
+        {
+            OnUi(form.Close);
+        }
+    }
+
+    private static T OnUi<T>(Func<T> body)
+    {
+        T result = default!;
         Exception? failure = null;
         UiThread.Value.Invoke(new Action(() =>
         {
             try
             {
-                using var form = new MainForm();
-                form.Show();
-                try
-                {
-                    checks(form);
-                }
-                finally
-                {
-                    form.Close();
-                }
+                result = body();
             }
             catch (Exception ex)
             {
@@ -120,16 +137,22 @@ public class LauncherTests
         }));
         if (failure != null)
             ExceptionDispatchInfo.Capture(failure).Throw();
+        return result;
     }
 
-    private static void PumpUntil(Func<bool> condition)
+    private static void OnUi(Action body) => OnUi(() =>
+    {
+        body();
+        return true;
+    });
+
+    private static void WaitFor(Func<bool> condition)
     {
         var waited = Stopwatch.StartNew();
-        while (!condition())
+        while (!OnUi(condition))
         {
             if (waited.Elapsed > TimeSpan.FromSeconds(30))
                 throw new TimeoutException("The window did not get there in 30 s.");
-            Application.DoEvents();
             Thread.Sleep(20);
         }
     }
