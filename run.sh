@@ -53,7 +53,7 @@ PY
 # stay up until the last one closes.
 launcher() {
   local exe=$RUN_DIR/launcher/WelleNix.exe
-  (cd "$RUN_DIR/launcher" && MONO_IOMAP=all mono "$exe" "$@") || true
+  (cd "$RUN_DIR/launcher" && mono "$exe" "$@") || true
   while pgrep -f "$exe" >/dev/null; do sleep 1; done
 }
 
