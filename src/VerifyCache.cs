@@ -64,7 +64,6 @@ internal sealed class VerifyCache
 
     public void RecordMatch(string manifestPath, FileInfo info, string hash)
     {
-        info.Refresh();
         _entries[manifestPath] = new VerifyCacheEntry
         {
             Size = info.Length,
