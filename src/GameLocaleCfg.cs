@@ -10,7 +10,7 @@ internal static class GameLocaleCfg
     private static readonly Dictionary<string, int> CodePages = new(StringComparer.OrdinalIgnoreCase)
     {
         ["es"] = 1252, ["en"] = 1252, ["de"] = 1252, ["it"] = 1252, ["pt"] = 1252,
-        ["pl"] = 1250, ["hu"] = 1250, ["cs"] = 1250, ["tr"] = 1254, ["ro"] = 1251
+        ["pl"] = 1250, ["hu"] = 1250, ["cs"] = 1250, ["tr"] = 1254, ["ro"] = 1250
     };
 
     public static void TryWrite(string installDir, string langCode)

@@ -1174,7 +1174,7 @@ public static class PatchEngine
         // The server ignored the Range header and is sending the whole body (200 instead of 206).
         // The partial file is dropped and writing restarts at zero, so the bytes are not appended
         // twice.
-        if (offset > 0 && resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
+        if (offset > 0 && resp.IsSuccessStatusCode && resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
         {
             if (File.Exists(temp))
             {

@@ -249,6 +249,9 @@ internal static class PatcherStartupGuard
         var normalizedPrefix = installDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) +
                                Path.DirectorySeparatorChar;
 
+        // Every process in the list is disposed even after a match, which is why the loop keeps
+        // going instead of returning early.
+        var found = false;
         foreach (var proc in Process.GetProcesses())
         {
             try
@@ -263,7 +266,7 @@ internal static class PatcherStartupGuard
                         Path.GetFileName(path),
                         "WelleNixClient.exe",
                         StringComparison.OrdinalIgnoreCase))
-                    return true;
+                    found = true;
             }
             catch
             {
@@ -274,6 +277,6 @@ internal static class PatcherStartupGuard
             }
         }
 
-        return false;
+        return found;
     }
 }

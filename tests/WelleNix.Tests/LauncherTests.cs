@@ -32,6 +32,8 @@ public class LauncherTests
         {
             var menu = Find(form, "language").ContextMenuStrip!;
             Assert.Equal(LangResources.LanguageCodes.Length, menu.Items.Count);
+            menu.Items.Cast<ToolStripItem>().Single(i => Equals(i.Tag, "ro")).PerformClick();
+            Assert.Equal("10000 1250 ro", File.ReadAllText(Path.Combine(host.Install, "locale.cfg")));
             menu.Items.Cast<ToolStripItem>().Single(i => Equals(i.Tag, "pl")).PerformClick();
 
             Assert.Equal("pl", LangResources.CurrentCode);
